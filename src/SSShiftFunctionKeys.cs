@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ActionMemmory;
+using static DriverCommunication.ActionMemmory;
 
 namespace DriverCommunication
 {
