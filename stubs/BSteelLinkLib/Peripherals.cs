@@ -1,0 +1,83 @@
+// Stand-in for the bus driver's COM library: the mouse, headset and program-control objects,
+// answering from the simulated devices in Hardware.
+using System.Linq;
+using System.Runtime.InteropServices;
+
+namespace BSteelLinkLib
+{
+    public class SenseiMouse
+    {
+        private SimulatedDevice opened;
+
+        private SimulatedDevice Opened
+        {
+            get
+            {
+                if (opened == null)
+                    throw new COMException("The mouse is not open");
+                return opened;
+            }
+        }
+
+        public uint X2Version
+        {
+            get { return Opened.FirmwareVersion; }
+        }
+
+        public void X2Open(uint pid)
+        {
+            opened = Hardware.Devices.FirstOrDefault(d => d.Pid == pid);
+            if (opened == null)
+                throw new COMException("No mouse with pid " + pid.ToString("X4"));
+        }
+
+        public void X2Close()
+        {
+            opened = null;
+        }
+
+        public void SetDriverControlMode(bool state)
+        {
+            Opened.DriverControlMode = state;
+        }
+    }
+
+    public delegate void _ID3HeadsetEvents_ConnectEventHandler(uint DevicesNumber, string DeviceID);
+
+    public interface ID3Headset
+    {
+        void D3HOpen();
+        bool IsConnected { get; }
+    }
+
+    public class D3Headset : ID3Headset
+    {
+        public event _ID3HeadsetEvents_ConnectEventHandler Connect;
+
+        internal void OnConnect(uint devicesNumber, string deviceID) => Connect?.Invoke(devicesNumber, deviceID);
+
+        public void D3HOpen()
+        {
+            Hardware.OpenHeadsets.Add(this);
+        }
+
+        public bool IsConnected
+        {
+            get { return Hardware.HeadsetConnected; }
+        }
+    }
+
+    public delegate void _IMiscControlEvents_QuitProgramEventHandler();
+
+    public class MiscControl
+    {
+        public event _IMiscControlEvents_QuitProgramEventHandler QuitProgram;
+
+        internal void OnQuitProgram() => QuitProgram?.Invoke();
+
+        public MiscControl()
+        {
+            Hardware.MiscControls.Add(this);
+        }
+    }
+}
