@@ -730,13 +730,13 @@ namespace DriverCommunication
 
         private void FireConnectEvent(int ID, bool IsConnect, int Device)
         {
-            // The two handlers fire in a fixed order: cj first, then bx.
+            // The two handlers fire in a fixed order: cj first, then OnConnect.
             if (this.cj != null)
             {
                 cj(ID, IsConnect, Device);
             }
-            if (this.bx != null)
-                bx(ID, IsConnect, Device);
+            if (this.OnConnect != null)
+                OnConnect(ID, IsConnect, Device);
         }
 
         private void busDriver_RecordKey(uint ID, uint UsagePage, uint UsageID, bool IsPress)
@@ -747,8 +747,8 @@ namespace DriverCommunication
             if (UsagePage == (uint)0x9 && UsageID >= (uint)6)
                 return;
 
-            if (this.bw != null)
-                this.bw(ID, UsagePage, UsageID, IsPress);
+            if (this.OnRecordKey != null)
+                this.OnRecordKey(ID, UsagePage, UsageID, IsPress);
         }
 
         private void busDriver_MesureKey(uint ID, uint UsagePage, uint UsageID, bool IsPress, uint ClickTime)
@@ -758,8 +758,8 @@ namespace DriverCommunication
             {
                 ck(ID, UsagePage, UsageID, IsPress, ClickTime);
             }
-            if (this.bv != null)
-                this.bv(ID, UsagePage, UsageID, IsPress, ClickTime);
+            if (this.OnMesureKey != null)
+                this.OnMesureKey(ID, UsagePage, UsageID, IsPress, ClickTime);
         }
 
         public string GetHardwareIDDontReplace(uint id)

@@ -217,17 +217,17 @@ namespace DriverCommunication
 
         private void FireBusDriverStateChange()
         {
-            if (BusDriverStateChanged != null)
+            if (ci != null)
             {
-                BusDriverStateChanged(this, new BusDriverStateEventArgs(busDriverState));
+                ci(this, new BusDriverStateEventArgs(busDriverState));
             }
         }
 
         private void miscControl_QuitProgram()
         {
-            if (OnExternalExitRequest != null)
+            if (cd != null)
             {
-                OnExternalExitRequest();
+                cd();
             }
         }
 
