@@ -11,14 +11,14 @@ namespace BSteelLinkLib
 {
     public class SimulatedDevice
     {
-        public SimulatedDevice(uint id, string hardwareID, uint firmwareVersion)
+        public SimulatedDevice(string hardwareID, uint firmwareVersion)
         {
-            ID = id;
             HardwareID = hardwareID;
             FirmwareVersion = firmwareVersion;
         }
 
-        public uint ID { get; }
+        /// <summary>The driver's id for the device, given when it is attached.</summary>
+        public uint ID { get; internal set; }
         public string HardwareID { get; }
         public uint FirmwareVersion { get; set; }
         public uint HardwareVersion { get; set; }
@@ -78,9 +78,9 @@ namespace BSteelLinkLib
             return device;
         }
 
-        public static SimulatedDevice Attach(string hardwareID, uint firmwareVersion)
+        public static SimulatedDevice Attach(SimulatedDevice device)
         {
-            SimulatedDevice device = new SimulatedDevice(nextID++, hardwareID, firmwareVersion);
+            device.ID = nextID++;
             Devices.Add(device);
             ForEachDriver(d => d.OnConnect((int)device.ID, true, device.Pid));
             return device;

@@ -5,23 +5,23 @@ using System.Runtime.InteropServices;
 
 namespace BSteelLinkLib
 {
+    /// <summary>
+    /// X2Open picks the mouse by product id; the driver control mode stays with that product after
+    /// X2Close.
+    /// </summary>
     public class SenseiMouse
     {
+        private uint pid;
         private SimulatedDevice opened;
 
-        private SimulatedDevice Opened
+        public uint X2Version
         {
             get
             {
                 if (opened == null)
                     throw new COMException("The mouse is not open");
-                return opened;
+                return opened.FirmwareVersion;
             }
-        }
-
-        public uint X2Version
-        {
-            get { return Opened.FirmwareVersion; }
         }
 
         public void X2Open(uint pid)
@@ -29,6 +29,7 @@ namespace BSteelLinkLib
             opened = Hardware.Devices.FirstOrDefault(d => d.Pid == pid);
             if (opened == null)
                 throw new COMException("No mouse with pid " + pid.ToString("X4"));
+            this.pid = pid;
         }
 
         public void X2Close()
@@ -38,7 +39,10 @@ namespace BSteelLinkLib
 
         public void SetDriverControlMode(bool state)
         {
-            Opened.DriverControlMode = state;
+            if (pid == 0)
+                throw new COMException("No mouse was opened");
+            foreach (SimulatedDevice device in Hardware.Devices.Where(d => d.Pid == pid))
+                device.DriverControlMode = state;
         }
     }
 
