@@ -311,9 +311,10 @@ namespace DriverCommunication
             public override ushort Serialize()
             {
                 ushort pressOrReleaseBit = 0;
-                if (isPress)
+                if (!isPress)
                 {
-                    // Bit 8 is 0x100, so a press of key 4 serializes to 0x0104.
+                    // Bit 8 is 0x100 and marks a release, so a release of key 4 serializes to
+                    // 0x0104 and a press of key 4 to 0x0004.
                     pressOrReleaseBit = MakeBitNr(pressReleaseBitNr);
                 }
                 int toReturn = pressOrReleaseBit + keyNr;
