@@ -164,12 +164,11 @@ namespace DriverCommunication
             }
 
 
-            // The hardware ID is read before the connect check, so it is also requested from the
-            // driver for disconnects, even though only the connect path uses it here.
-            string HWID = this.GetHardwareID((uint) ID);
-
             if (IsConnect)
             {
+                // The hardware ID is read only on connect: a device that is gone can no longer
+                // report it.
+                string HWID = this.GetHardwareID((uint) ID);
                 var deviceHID = new DeviceHID(HWID);
                 // This device is not registered when no region is set. It returns before
                 // UpdateConnectionsAndVersions and FireConnectEvent, so it stays out of hwIDs and

@@ -77,11 +77,9 @@ namespace BSteelLinkLib
             return Hardware.Devices[(int)index].ID;
         }
 
-        /// <summary>An empty string for a device that is no longer attached.</summary>
         public string GetHardwareID(uint id)
         {
-            SimulatedDevice device = Hardware.Devices.FirstOrDefault(d => d.ID == id);
-            return device == null ? "" : device.HardwareID;
+            return Hardware.Find(id).HardwareID;
         }
 
         public uint EnumerateHIDDevices()
