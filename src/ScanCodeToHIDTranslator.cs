@@ -396,13 +396,12 @@ namespace DriverCommunication
             Add(translator, backtranslator, new ScanCode(new byte[] { 0xe0, 0x10 }), new HIDCode(0x0c, 0xb6));
             Add(translator, backtranslator, new ScanCode(new byte[] { 0xe0, 0x24 }), new HIDCode(0x0c, 0xb7));
             Add(translator, backtranslator, new ScanCode(new byte[] { 0xe0, 0x22 }), new HIDCode(0x0c, 0xcd));
-            // 0x000 is the same value as 0x00, so the next three usages repeat this one. Only
-            // {0xe0, 0x20} maps back, while {0xe0, 0x30} still maps forward to usage 0 on this
-            // page.
-            Add(translator, backtranslator, new ScanCode(new byte[] { 0xe0, 0x20 }), new HIDCode(0x0c, 0x00));
+            Add(translator, backtranslator, new ScanCode(new byte[] { 0xe0, 0x20 }), new HIDCode(0x0c, 0xe2));// MUTE
+            // The two {0x00} entries add only the reverse entry of usage 0 on this page, and the
+            // second repeats the first.
             Add(translator, backtranslator, new ScanCode(new byte[] { 0x00 }), new HIDCode(0x0c, 0x000));
             Add(translator, backtranslator, new ScanCode(new byte[] { 0x00 }), new HIDCode(0x0c, 0x000));
-            Add(translator, backtranslator, new ScanCode(new byte[] { 0xe0, 0x30 }), new HIDCode(0x0c, 0x000));
+            Add(translator, backtranslator, new ScanCode(new byte[] { 0xe0, 0x30 }), new HIDCode(0x0c, 0xe9));// VOLUME UP
             Add(translator, backtranslator, new ScanCode(new byte[] { 0xe0, 0x2e }), new HIDCode(0x0c, 0xea));
             // Each of these usages is new, so each maps back to {0x00}, but {0x00} itself already
             // points to keyboard usage 0x66.

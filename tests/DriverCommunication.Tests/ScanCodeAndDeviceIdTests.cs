@@ -24,6 +24,10 @@ namespace DriverCommunication.Tests
             Assert.Equal(new uint[] { 0x07, 0xe4 }, new[] { control.Page, control.Hid });
             Assert.False(translator.IsValidStart(rightControl));
             Assert.Equal(0xe0u, translator.GetScanCode(0xe4));
+
+            ScanCodeToHIDTranslator.HIDCode mute = translator.GetHid(new List<byte> { 0xe0, 0x20 });
+            ScanCodeToHIDTranslator.HIDCode volumeUp = translator.GetHid(new List<byte> { 0xe0, 0x30 });
+            Assert.Equal(new uint[] { 0x0c, 0xe2, 0x0c, 0xe9 }, new[] { mute.Page, mute.Hid, volumeUp.Page, volumeUp.Hid });
         }
 
         [Fact]
