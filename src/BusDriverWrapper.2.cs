@@ -80,25 +80,31 @@ namespace DriverCommunication
         }
 
         /// <summary>
-        /// Returns -1 if the device is not connected or no version was stored for it. It reads
-        /// hwIDs without mutexLock, unlike FindItemByHID.
+        /// Returns -1 if the device is not connected or no version was stored for it. Like
+        /// FindItemByHID, it reads hwIDs under mutexLock.
         /// </summary>
         public int GetSWVersion(DeviceHID hid)
         {
-            foreach (KeyValuePair<uint, string> hwID in hwIDs)
-            {
-                var deviceHID = new DeviceHID(hwID.Value);
-                if (deviceHID.Equals(hid))
-                {
-                    var id = hwID.Key;
-                    if (swVersions.ContainsKey(id))
+            int version = -1;
+            mutexLock.ExecuteCodeUsingLock(
+                () => {
+                    foreach (KeyValuePair<uint, string> hwID in hwIDs)
                     {
-                        return (int)swVersions[id];
+                        var deviceHID = new DeviceHID(hwID.Value);
+                        if (deviceHID.Equals(hid))
+                        {
+                            var id = hwID.Key;
+                            if (swVersions.ContainsKey(id))
+                            {
+                                version = (int)swVersions[id];
+                                return;
+                            }
+                        }
                     }
                 }
-            }
+            );
 
-            return -1;
+            return version;
 
         }
 
@@ -107,18 +113,23 @@ namespace DriverCommunication
         /// </summary>
         public string GetFreeDeviceVersion()
         {
-            foreach (KeyValuePair<uint, string> hwID in hwIDs)
-            {
-                var deviceHID = new DeviceHID(hwID.Value);
-                if (deviceHID.Equals(zFREEPID))
-                {
-                    var id = hwID.Key;
-                    string freeVersion = busDriver.get_FreeVersion(id);
-                    return freeVersion;
+            string freeVersion = "";
+            mutexLock.ExecuteCodeUsingLock(
+                () => {
+                    foreach (KeyValuePair<uint, string> hwID in hwIDs)
+                    {
+                        var deviceHID = new DeviceHID(hwID.Value);
+                        if (deviceHID.Equals(zFREEPID))
+                        {
+                            var id = hwID.Key;
+                            freeVersion = busDriver.get_FreeVersion(id);
+                            return;
+                        }
+                    }
                 }
-            }
+            );
 
-            return "";
+            return freeVersion;
 
         }
 
