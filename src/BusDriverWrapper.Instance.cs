@@ -212,6 +212,7 @@ namespace DriverCommunication
                     }
                     catch
                     {
+                        return;
                     }
                 }
 

@@ -145,8 +145,14 @@ namespace DriverCommunication
                 // TurnOffAllModes runs before the connection is marked active. The bypass flag
                 // lets the state checks pass during this window.
                 ignoreDriverConnectionState = true;
-                TurnOffAllModes();
-                ignoreDriverConnectionState = false;
+                try
+                {
+                    TurnOffAllModes();
+                }
+                finally
+                {
+                    ignoreDriverConnectionState = false;
+                }
 
                 // Event registration and the state-change notification happen only after the modes
                 // have been reset.
@@ -796,31 +802,37 @@ namespace DriverCommunication
 
         /// <summary>
         /// Only keyboards that use covers are switched. A COM failure is rethrown, which leaves
-        /// changingZBoardMode true and currentZboardMode unchanged.
+        /// currentZboardMode unchanged.
         /// </summary>
         public void SetZBordMode(bool state)
         {
             CheckBusDriverStateAllows();
             changingZBoardMode = true;
-            RunAction(delegate(string hardwareID, uint deviceID)
+            try
             {
-                DeviceHID pid = new DeviceHID(hardwareID);
-
-                if (DeviceIsUsingCovers(pid))
+                RunAction(delegate(string hardwareID, uint deviceID)
                 {
-                    try
+                    DeviceHID pid = new DeviceHID(hardwareID);
+
+                    if (DeviceIsUsingCovers(pid))
                     {
-                        DebugOutput.Print("ZBoardModeSync2 {0} {1}", deviceID, state);
-                        BusDriverInstance.SetZBoardModeSync(deviceID, state);
+                        try
+                        {
+                            DebugOutput.Print("ZBoardModeSync2 {0} {1}", deviceID, state);
+                            BusDriverInstance.SetZBoardModeSync(deviceID, state);
+                        }
+                        catch (COMException ex)
+                        {
+                            LogWriter.LogSystem(ex.ToString());
+                            throw new Exception("Programming mode failed to turn on");
+                        }
                     }
-                    catch (COMException ex)
-                    {
-                        LogWriter.LogSystem(ex.ToString());
-                        throw new Exception("Programming mode failed to turn on");
-                    }
-                }
-            });
-            changingZBoardMode = false;
+                });
+            }
+            finally
+            {
+                changingZBoardMode = false;
+            }
             currentZboardMode = state;
         }
 
@@ -909,7 +921,7 @@ namespace DriverCommunication
 
         /// <summary>
         /// Skips the call when the cached state already matches, unless force is set. The cached
-        /// state is updated even when no Sensei is present or the driver call throws.
+        /// state is updated even when no Sensei is present, but not when the driver call throws.
         /// </summary>
         public void X2SetDriverControlMode(bool state, bool force)
         {
@@ -924,7 +936,7 @@ namespace DriverCommunication
                     }
                     catch
                     {
-                        
+                        return;
                     }
                 }
 
