@@ -21,49 +21,49 @@ namespace DriverCommunication
         public event OnExternalExitRequestHandler ExternalExitRequest
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { this.cd += value; }
+            add { this.externalExitRequest += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { this.cd -= value; }
+            remove { this.externalExitRequest -= value; }
         }
 
         public event RequestRegionInputHandler RequestRegionInput
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { this.ce += value; }
+            add { this.requestRegionInput += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { this.ce -= value; }
+            remove { this.requestRegionInput -= value; }
         }
 
         public event EventHandler RequestApexRawFWUpdate
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { this.cf += value; }
+            add { this.requestApexRawFWUpdate += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { this.cf -= value; }
+            remove { this.requestApexRawFWUpdate -= value; }
         }
 
         public event LayerChangedHandler LayerChanged
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { this.cg += value; }
+            add { this.layerChanged += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { this.cg -= value; }
+            remove { this.layerChanged -= value; }
         }
 
         public event OnSSENotificationHandler OnApexKeyboardFailed
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { this.ch += value; }
+            add { this.apexKeyboardFailed += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { this.ch -= value; }
+            remove { this.apexKeyboardFailed -= value; }
         }
 
         public event EventHandler<BusDriverStateEventArgs> OnBusDriverStateChanged
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { this.ci += value; }
+            add { this.busDriverStateChanged += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { this.ci -= value; }
+            remove { this.busDriverStateChanged -= value; }
         }
 
         #endregion
@@ -207,13 +207,13 @@ namespace DriverCommunication
                         {
                             // Handlers receive null for both sender and args, so they must not
                             // rely on either one.
-                            if (cf != null)
-                                cf(null, null);
+                            if (requestApexRawFWUpdate != null)
+                                requestApexRawFWUpdate(null, null);
                             return;                            
                         }
 
-                        if (ce != null)
-                            ce(deviceHID.Pid);
+                        if (requestRegionInput != null)
+                            requestRegionInput(deviceHID.Pid);
                         return;
                     }
                 }
@@ -224,8 +224,8 @@ namespace DriverCommunication
                     int apexId = GetApexRegionID();
                     if (apexId == 0)
                     {
-                        if (ce != null)
-                            ce(deviceHID.Pid);
+                        if (requestRegionInput != null)
+                            requestRegionInput(deviceHID.Pid);
                         return;
                     }
                 }
@@ -740,10 +740,10 @@ namespace DriverCommunication
 
         private void FireConnectEvent(int ID, bool IsConnect, int Device)
         {
-            // The two handlers fire in a fixed order: cj first, then OnConnect.
-            if (this.cj != null)
+            // The two handlers fire in a fixed order: internalConnect first, then OnConnect.
+            if (this.internalConnect != null)
             {
-                cj(ID, IsConnect, Device);
+                internalConnect(ID, IsConnect, Device);
             }
             if (this.OnConnect != null)
                 OnConnect(ID, IsConnect, Device);
@@ -764,9 +764,9 @@ namespace DriverCommunication
         private void busDriver_MesureKey(uint ID, uint UsagePage, uint UsageID, bool IsPress, uint ClickTime)
         {
             DebugOutput.Print("Bus driver measure key {0}", DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
-            if (this.ck != null)
+            if (this.internalMesureKey != null)
             {
-                ck(ID, UsagePage, UsageID, IsPress, ClickTime);
+                internalMesureKey(ID, UsagePage, UsageID, IsPress, ClickTime);
             }
             if (this.OnMesureKey != null)
                 this.OnMesureKey(ID, UsagePage, UsageID, IsPress, ClickTime);

@@ -29,14 +29,14 @@ namespace DriverCommunication
 
         private readonly MutexLock mutexLock = new MutexLock();
 
-        private OnExternalExitRequestHandler cd;
-        private RequestRegionInputHandler ce;
-        private EventHandler cf;
-        private LayerChangedHandler cg;
-        private OnSSENotificationHandler ch;
-        private EventHandler<BusDriverStateEventArgs> ci;
-        private ConnectEventHandler cj;
-        private MesureKeyEventHandler ck;
+        private OnExternalExitRequestHandler externalExitRequest;
+        private RequestRegionInputHandler requestRegionInput;
+        private EventHandler requestApexRawFWUpdate;
+        private LayerChangedHandler layerChanged;
+        private OnSSENotificationHandler apexKeyboardFailed;
+        private EventHandler<BusDriverStateEventArgs> busDriverStateChanged;
+        private ConnectEventHandler internalConnect;
+        private MesureKeyEventHandler internalMesureKey;
 
         public event MesureMouseEventHandler OnMesureMouse;
         public event MesureFreeEventHandler OnMesureFree;

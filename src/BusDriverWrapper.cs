@@ -223,17 +223,17 @@ namespace DriverCommunication
 
         private void FireBusDriverStateChange()
         {
-            if (ci != null)
+            if (busDriverStateChanged != null)
             {
-                ci(this, new BusDriverStateEventArgs(busDriverState));
+                busDriverStateChanged(this, new BusDriverStateEventArgs(busDriverState));
             }
         }
 
         private void miscControl_QuitProgram()
         {
-            if (cd != null)
+            if (externalExitRequest != null)
             {
-                cd();
+                externalExitRequest();
             }
         }
 
