@@ -42,9 +42,7 @@ namespace DriverCommunication
             for (int i = 0; i < numberOrActions; i++)
             {
                 int startAdress = i * sizeOfSlot;
-                var currAdress = startAdress;
-                var actions = allActions[i];
-                currAdress = SerializeSlot(serialized, currAdress, actions);
+                SerializeSlot(serialized, startAdress, allActions[i]);
             }
             return serialized;
         }
@@ -103,7 +101,7 @@ namespace DriverCommunication
 
         private List<FunctionKeyAction>[] Parse(ushort[] memory)
         {
-            List<FunctionKeyAction>[] actions = new List<FunctionKeyAction>[24];
+            List<FunctionKeyAction>[] actions = new List<FunctionKeyAction>[numberOrActions];
             for (int i = 0; i < numberOrActions; i++)
             {
                 int startAdress = i * sizeOfSlot;

@@ -75,8 +75,7 @@ namespace DriverCommunication
 
         public bool IsConnected(DeviceHID id)
         {
-            bool found = FindItemByHID(id) > -1;
-            return found;
+            return FindItemByHID(id) > -1;
         }
 
         /// <summary>
@@ -184,7 +183,7 @@ namespace DriverCommunication
                 // This device is not registered when no region is set. It returns before
                 // UpdateConnectionsAndVersions and FireConnectEvent, so it stays out of hwIDs and
                 // IsConnected reports false for it.
-                if (deviceHID.Pid == 0x1200)
+                if (deviceHID.Pid == zApexRawPID.Pid)
                 {
                     int apexId = GetApexRawRegionID();
                     if (apexId == 0)
@@ -217,7 +216,7 @@ namespace DriverCommunication
                         return;
                     }
                 }
-                else if (deviceHID.Pid == 0x1202)
+                else if (deviceHID.Pid == zApexPID.Pid)
                 {
                     // Same region gate as the branch above, but with no firmware check. A missing
                     // region always raises the region request.
@@ -260,7 +259,7 @@ namespace DriverCommunication
             // outside it.
             mutexLock.ExecuteCodeUsingLock(()=> {
                 if (IsConnect)
-                    hwIDs[(uint)ID] = (string)HWID;
+                    hwIDs[(uint)ID] = HWID;
                 else
                     hwIDs.Remove((uint)ID);
             }
@@ -754,7 +753,7 @@ namespace DriverCommunication
             DebugOutput.Print("Bus driver record key {0}", DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond);
             // Usage page 0x9 is the button page. Buttons with usage ID 6 and above are not
             // forwarded to recording.
-            if (UsagePage == (uint)0x9 && UsageID >= (uint)6)
+            if (UsagePage == 0x9 && UsageID >= 6)
                 return;
 
             if (this.OnRecordKey != null)
@@ -775,8 +774,7 @@ namespace DriverCommunication
         public string GetHardwareIDDontReplace(uint id)
         {
             CheckBusDriverStateAllows();
-            string HWID = GetHardwareID(id);
-            return HWID;
+            return GetHardwareID(id);
         }
         
         /// <summary>

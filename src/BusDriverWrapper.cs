@@ -513,7 +513,7 @@ namespace DriverCommunication
             {
                 // Reads 8 slots for each layer. Each key gets a fresh Guid, so calling this twice
                 // on the same device object adds duplicate entries rather than replacing them.
-                for (int keyNr = 0; keyNr < 8; keyNr++)
+                for (int keyNr = 0; keyNr < BusDriverWrapper.numberOrActionsPerLayer; keyNr++)
                 {
                     List<ActionMemmory.FunctionKeyAction> keyData = ReadDeviceLayerActionFunctionKeys(ID, layer, keyNr);
                     SSShiftDeviceFunctionKeyID kid = new SSShiftDeviceFunctionKeyID(keyNr, layer, ID);
@@ -533,8 +533,7 @@ namespace DriverCommunication
             // throwing.
             if (output is ushort[])
             {
-                ushort[] output2 = output as ushort[];
-                return ActionMemmory.ParseSignleSlot(output2);
+                return ActionMemmory.ParseSignleSlot((ushort[])output);
             }
             return new List<ActionMemmory.FunctionKeyAction>();
         }
