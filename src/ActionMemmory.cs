@@ -191,15 +191,15 @@ namespace DriverCommunication
         /// <summary>
         /// Words left over after the last whole block are not included in any block.
         /// </summary>
-        private List<ushort[]> SplitMem(ushort[] mem2, int sizeOfWriteSlot)
+        private List<ushort[]> SplitMem(ushort[] mem, int sizeOfWriteSlot)
         {
-            var numberOfSlots = mem2.Length / sizeOfWriteSlot;
+            var numberOfSlots = mem.Length / sizeOfWriteSlot;
             List<ushort[]> toReturn = new List<ushort[]>();
             for(int i= 0;i<numberOfSlots;i++)
             {
                 var slot =new ushort[sizeOfWriteSlot];
                 int index = i * sizeOfWriteSlot;
-                Array.Copy(mem2, index, slot, 0, sizeOfWriteSlot);
+                Array.Copy(mem, index, slot, 0, sizeOfWriteSlot);
                 toReturn.Add(slot);
             }
             return toReturn;

@@ -130,11 +130,11 @@ namespace DriverCommunication
         }
 
         /// <summary>
-        /// translationTable maps sequences to usages and translationTable2 maps usages back. The
-        /// constructor replaces both of these empty dictionaries.
+        /// translationTable maps sequences to usages and backTranslationTable maps usages back.
+        /// The constructor replaces both of these empty dictionaries.
         /// </summary>
         private readonly Dictionary<ScanCode, HIDCode> translationTable = new Dictionary<ScanCode, HIDCode>();
-        private readonly Dictionary<HIDCode, ScanCode> translationTable2 = new Dictionary<HIDCode, ScanCode>();
+        private readonly Dictionary<HIDCode, ScanCode> backTranslationTable = new Dictionary<HIDCode, ScanCode>();
 
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace DriverCommunication
         /// </summary>
         public ScanCodeToHIDTranslator()
         {
-            PopulateTable(out translationTable, out translationTable2);
+            PopulateTable(out translationTable, out backTranslationTable);
         }
 
         /// <summary>
@@ -438,21 +438,21 @@ namespace DriverCommunication
         /// on a duplicate.
         /// </summary>
         private void Add(
-            Dictionary<ScanCode, HIDCode> t,
-            Dictionary<HIDCode, ScanCode> t2,
+            Dictionary<ScanCode, HIDCode> translator,
+            Dictionary<HIDCode, ScanCode> backtranslator,
             ScanCode scanCode, HIDCode hIDCode)
         {
             // Skipped when the sequence already exists, so an added sequence always keeps its
             // first usage.
-            if (!t.ContainsKey(scanCode))
+            if (!translator.ContainsKey(scanCode))
             {
-                t.Add(scanCode, hIDCode);
+                translator.Add(scanCode, hIDCode);
             }
             // Skipped when the usage already exists, so a usage with several sequences, such as
             // 0x48, maps back to the first one registered.
-            if (!t2.ContainsKey(hIDCode))
+            if (!backtranslator.ContainsKey(hIDCode))
             {
-                t2.Add(hIDCode, scanCode);
+                backtranslator.Add(hIDCode, scanCode);
             }
         }
 
@@ -467,9 +467,9 @@ namespace DriverCommunication
             HIDCode sc = new HIDCode(7, nr);
             // The length check keeps an empty sequence from throwing at index 0. Every sequence
             // added in PopulateTable has at least one byte.
-            if (translationTable2.ContainsKey(sc) && translationTable2[sc].Codes.Length > 0)
+            if (backTranslationTable.ContainsKey(sc) && backTranslationTable[sc].Codes.Length > 0)
             {
-                return translationTable2[sc].Codes[0];
+                return backTranslationTable[sc].Codes[0];
             }
             return 0;
         }
